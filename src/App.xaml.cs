@@ -134,6 +134,11 @@ public partial class App : Application
 
     public static string global_access_token = "";
 
+    // Base addresses of the token, user and fleet services.
+    public static string global_server_token = "https://auth.farmtrack.example";
+    public static string global_server_benutzer = "https://track.farmdata.example";
+    public static string global_server_flotte = "https://fleet-tracking.example";
+
     public static string global_customer_name = "";
     public static int global_customer_id = 0;
 
@@ -155,7 +160,7 @@ public partial class App : Application
 
             try
             {
-                var client = new RestClient("https://auth.farmtrack.example/connect/token");
+                var client = new RestClient(global_server_token + "/connect/token");
                 var request = new RestRequest();
                 request.Method = RestSharp.Method.Post;
                 // Token parameters are sent as a form-encoded body, as the client_credentials

@@ -24,7 +24,7 @@ namespace my_lorlaTra
             {
                 _deviceToken = Preferences.Get("mylorlaTra-PushToken", "");
             }
-            var client = new RestClient("https://fleet-tracking.example/api/Betriebe/Benutzer_Id/" + global_customer_id.ToString());
+            var client = new RestClient(global_server_flotte + "/api/Betriebe/Benutzer_Id/" + global_customer_id.ToString());
             var request = new RestRequest();
             request.Method = Method.Get;
             Position position;
@@ -206,11 +206,11 @@ namespace my_lorlaTra
             string apiurl;
             if (betriebe_id == 0)
             {
-                apiurl = "https://fleet-tracking.example/api/Maschinen/maschinenMitNeuestemMesswert?benutzer_id=" + global_customer_id.ToString();
+                apiurl = global_server_flotte + "/api/Maschinen/maschinenMitNeuestemMesswert?benutzer_id=" + global_customer_id.ToString();
             }
             else
             {
-                apiurl = "https://fleet-tracking.example/api/Maschinen/maschinenMitNeuestemMesswertNachBetrieb?betrieb_id=" + betriebe_id.ToString();
+                apiurl = global_server_flotte + "/api/Maschinen/maschinenMitNeuestemMesswertNachBetrieb?betrieb_id=" + betriebe_id.ToString();
             }
             try
             {

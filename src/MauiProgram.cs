@@ -1,5 +1,7 @@
+#if ANDROID
 using Android.Graphics.Drawables;
 using Android.Views;
+#endif
 using Maui.GoogleMaps.Hosting;
 using Microsoft.Maui.Handlers;
 
@@ -22,7 +24,9 @@ public static class MauiProgram
         // Removing the platform background hides the Android underline of every Entry in the app.
         EntryHandler.Mapper.AppendToMapping("NoUnderline", (handler, view) =>
         {
+#if ANDROID
             handler.PlatformView.Background = null;
+#endif
         });
 
 

@@ -118,7 +118,7 @@ public partial class StartPage : ContentPage
 
         App.token.request_token();
 
-        var client = new RestClient("https://track.farmdata.example/api/Benutzer/byAppUserAndAppHash?appUser="+Uri.EscapeDataString(txtUsername.Text)+"&AppHash="+Uri.EscapeDataString(ResultStr));
+        var client = new RestClient(global_server_benutzer + "/api/Benutzer/byAppUserAndAppHash?appUser="+Uri.EscapeDataString(txtUsername.Text)+"&AppHash="+Uri.EscapeDataString(ResultStr));
         var request = new RestRequest();
         request.Method=Method.Get;
         try
@@ -141,7 +141,7 @@ public partial class StartPage : ContentPage
                 erstanmeldung= Preferences.Get("mylorlaTra-Erstanmeldung", string.Empty);
                 string Geraet =DeviceInfo.Manufacturer+" "+DeviceInfo.Model+" "+DeviceInfo.VersionString+" "+DeviceInfo.Name;
                 string PushToken = Preferences.Get("mylorlaTra-PushToken", string.Empty);
-                var client2 = new RestClient(new RestClientOptions("https://track.farmdata.example/api/Mobilgeraete"));
+                var client2 = new RestClient(new RestClientOptions(global_server_benutzer + "/api/Mobilgeraete"));
 
                 var request2 = new RestRequest();
                 request2.Method=Method.Post;
