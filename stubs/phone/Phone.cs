@@ -118,7 +118,7 @@ public sealed class Phone
                     throw new ArgumentException("unknown command " + words[0]);
             }
         }
-        catch (Exception e) when (e is ArgumentException or IndexOutOfRangeException or FormatException or InvalidCastException or InvalidOperationException)
+        catch (Exception e) when (e is ArgumentException or IndexOutOfRangeException or FormatException or InvalidCastException)
         {
             output.WriteLine("ERROR " + e.Message);
             return true;

@@ -206,6 +206,14 @@ public class AppTests : IDisposable
         Assert.InRange((App.global_token_ablauf - DateTime.UtcNow).TotalSeconds, 3530, 3540);
         App.token.request_token();
         Assert.Equal(token, App.global_access_token);
+    }
+
+    [Fact]
+    public void Token_is_fetched_again_once_expired_and_cleared_when_the_fetch_fails()
+    {
+        Start();
+        App.token.request_token();
+        var token = App.global_access_token;
 
         App.global_token_ablauf = DateTime.UtcNow.AddSeconds(-1);
         App.token.request_token();
