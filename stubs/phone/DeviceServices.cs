@@ -42,7 +42,7 @@ public sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherP
             while (work.TryDequeue(out var action))
                 action();
             var left = end - DateTime.UtcNow;
-            if (Volatile.Read(ref running) == 0 || left <= TimeSpan.Zero)
+            if (Volatile.Read(ref running) == 0 && work.IsEmpty || left <= TimeSpan.Zero)
                 return;
             signal.Wait(left);
         }
