@@ -82,7 +82,7 @@ public sealed class Phone
     static IEnumerable<Element> Descendants(IVisualTreeElement element) =>
         element.GetVisualChildren().OfType<Element>().SelectMany(child => Descendants((IVisualTreeElement)child).Prepend(child));
 
-    /// <summary>The element of the shown page with that x:Name, or a Button or ImageButton with that text.</summary>
+    /// <summary>The element of the shown page with that x:Name, or a Button with that text.</summary>
     public T Find<T>(string name) where T : Element =>
         Elements.OfType<T>().FirstOrDefault(e => e.StyleId == name || e is Button button && button.Text == name)
         ?? throw new ArgumentException($"no {typeof(T).Name} '{name}' on this page");

@@ -44,12 +44,11 @@ public class AppTests : IDisposable
     public void Dispose() => File.Delete(store);
 
     /// <summary>Starts the app as the phone does, against the given server (the stand-in by default).</summary>
-    Phone Start(DisplayInfo? display = null, string server = null)
+    void Start(DisplayInfo? display = null, string server = null)
     {
         phone = new Phone(output, store, display);
         Phone.SetServer(server ?? Server);
         phone.Start();
-        return phone;
     }
 
     void Run(params string[] commands)
@@ -63,7 +62,7 @@ public class AppTests : IDisposable
 
     string Secret(string key) => phone.Store.Get<string>(key, null, Store.Secure);
 
-    string[] Pins => phone.Find<Maui.GoogleMaps.Map>("karte").Pins.Select(p => $"{p.Label} {p.Icon.Id} {p.Anchor.Y:0.##}").ToArray();
+    string[] Pins => phone.Find<Maui.GoogleMaps.Map>("karte").Pins.Select(p => FormattableString.Invariant($"{p.Label} {p.Icon.Id} {p.Anchor.Y:0.##}")).ToArray();
 
     [Fact]
     public void Start_shows_the_login_in_a_navigation_page()
