@@ -28,6 +28,8 @@ namespace my_lorlaTra
             var request = new RestRequest();
             request.Method = Method.Get;
             Position position;
+            position = new Position(48.843, 15.429);
+            this.karte.MoveToRegion(MapSpan.FromCenterAndRadius(position, Distance.FromKilometers(1)));
 
             try
             {
@@ -50,8 +52,6 @@ namespace my_lorlaTra
             {
                 DisplayAlert("Fehler", "Fehler beim Laden der Daten. " + ex.Message, "Ok");
             }
-            position = new Position(48.843, 15.429);
-            this.karte.MoveToRegion(MapSpan.FromCenterAndRadius(position, Distance.FromKilometers(1)));
         }
 
         private void cboBetriebe_SelectedIndexChanged(object sender, EventArgs e)
@@ -75,10 +75,10 @@ namespace my_lorlaTra
 
         private void maschinenanzeigen()
         {
-            var maxlong = 0.0;
-            var maxbreit = 0.0;
-            // 999 lies above any valid latitude or longitude, so the first machine with a position
-            // always replaces these minimums.
+            var maxlong = -999.0;
+            var maxbreit = -999.0;
+            // 999 lies above and -999 below any valid latitude or longitude, so the first machine
+            // with a position always replaces these minimums and maximums.
             var minlong = 999.0;
             var minbreit = 999.0;
             var mylen = 0;
@@ -130,7 +130,7 @@ namespace my_lorlaTra
                         string bildname = "marker"; // Zugmaschine 
                         double ymultiplikator1 = 1.4;
                         double ymultiplikator2 = 1;
-                        if (maschi.Referenzmaschine_Id != 0)
+                        if (maschi.Referenzmaschine_Id > 0)
                         {
                             bildname = "marker2"; // Anhängemaschine
 
@@ -185,9 +185,8 @@ namespace my_lorlaTra
                     DisplayAlert("Fehler", "Maschine " + maschi.Bezeichnung + " kann nicht angezeigt werden. " + ex.Message, "Ok");
                 }
             }
-            // With machines present but none positioned, the bounds stay at 0 and 999 and the
-            // centre lands at about 499.5.
-            if (maschinenliste.Count > 0)
+            // Only pinned machines set the bounds, so the map keeps its region when none is pinned.
+            if (karte.Pins.Count > 0)
             {
                 var durchschnitt = (minbreit + maxbreit) / 2;
                 var durchschnittlong = (maxlong + minlong) / 2;
@@ -214,15 +213,14 @@ namespace my_lorlaTra
             }
             try
             {
-                var client = new RestClient(apiurl);
+                using var client = new RestClient(apiurl);
                 var request = new RestRequest();
                 request.Method = Method.Get;
                 RestResponse response = client.Execute(request);
                 if (response.IsSuccessful)
                 {
-                    // A successful but empty body deserialises to null, and the loops over the
-                    // list then throw.
-                    maschinenliste = JsonConvert.DeserializeObject<List<maschinensatztyp>>(response.Content);
+                    // A successful but empty body deserialises to null and counts as no machines.
+                    maschinenliste = JsonConvert.DeserializeObject<List<maschinensatztyp>>(response.Content) ?? new List<maschinensatztyp>();
                 }
                 else
                 {

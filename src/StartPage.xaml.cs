@@ -59,11 +59,11 @@ public partial class StartPage : ContentPage
         txtPassword.Text = passwort ?? "";
         if(txtUsername.Text != "" && txtPassword.Text != "")
         {
-            anmelden();
+            await anmelden();
         }
     }
 
-	async void anmelden()
+	async Task anmelden()
 	{
         if (txtUsername.Text.Length < 4)
         {
@@ -116,16 +116,16 @@ public partial class StartPage : ContentPage
             DisplayAlert("Fehler", "Fehler bei der Passwortverschlüsseleung. "+ex.Message, "Ok");
         }
 
-        App.token.request_token();
+        await Task.Run(App.token.request_token);
 
         var client = new RestClient(global_server_benutzer + "/api/Benutzer/byAppUserAndAppHash?appUser="+Uri.EscapeDataString(txtUsername.Text)+"&AppHash="+Uri.EscapeDataString(ResultStr));
         var request = new RestRequest();
         request.Method=Method.Get;
         try
         {
-            var response = client.Execute(request);
+            var response = await client.ExecuteAsync(request);
             var content = response.Content;
-            if (content != null && content.IndexOf("No user found", 0) == -1)
+            if (!string.IsNullOrEmpty(content) && content.IndexOf("No user found", 0) == -1)
             {
                 var God = new usersatztyp();
                 God = JsonConvert.DeserializeObject<usersatztyp>(response.Content);
@@ -157,7 +157,7 @@ public partial class StartPage : ContentPage
                     letzteAnmeldung = thisDay.ToString("yyyy-MM-ddTHH:mm:ss")
                 };
                 request2.AddJsonBody(obj2);
-                var response2 = client2.Execute(request2);
+                var response2 = await client2.ExecuteAsync(request2);
                 var json = response2.Content;
 
                 // Eintragung in die Angemeldet-Tabelle vornehmen
@@ -198,7 +198,7 @@ public partial class StartPage : ContentPage
     async void Button_Clicked(object sender, EventArgs e)
     {
         cmdanmelden.IsEnabled = false;
-        anmelden();
+        await anmelden();
         cmdanmelden.IsEnabled = true;
     } 
     async void ButtonDemo_Clicked(object sender, EventArgs e)

@@ -143,7 +143,6 @@ public class AppTests : IDisposable
     {
         Start();
         Login("hofer", "Traktor24");
-        Run("pick cboBetriebe 1");
 
         var farm = new[]
         {
@@ -151,17 +150,17 @@ public class AppTests : IDisposable
             "Kipper marker2 2.25", "Kipper kipper 2.4",
             "Güllefass marker2 3.1", "Güllefass guellefass 3.4",
         };
-        Assert.Equal(farm, Pins);
-        var region = phone.Find<Maui.GoogleMaps.Map>("karte").VisibleRegion;
-        Assert.Equal(new Position(48.611, 15.172), region.Center);
-        Assert.Equal(0, region.Radius.Meters);
-
-        Run("pick cboBetriebe 0");
         Assert.Equal(farm.Concat(new[] { "Traktor Steyr marker 1", "Traktor Steyr traktor 1.4" }), Pins);
-        region = phone.Find<Maui.GoogleMaps.Map>("karte").VisibleRegion;
+        var region = phone.Find<Maui.GoogleMaps.Map>("karte").VisibleRegion;
         Assert.Equal(48.7065, region.Center.Latitude, 6);
         Assert.Equal(14.3565, region.Center.Longitude, 6);
         Assert.Equal(Distance.FromMiles(163.1).Meters, region.Radius.Meters, 3);
+
+        Run("pick cboBetriebe 1");
+        Assert.Equal(farm, Pins);
+        region = phone.Find<Maui.GoogleMaps.Map>("karte").VisibleRegion;
+        Assert.Equal(new Position(48.611, 15.172), region.Center);
+        Assert.Equal(0, region.Radius.Meters);
     }
 
     [Fact]
