@@ -27,8 +27,7 @@ namespace my_lorlaTra
             var client = new RestClient(global_server_flotte + "/api/Betriebe/Benutzer_Id/" + global_customer_id.ToString());
             var request = new RestRequest();
             request.Method = Method.Get;
-            Position position;
-            position = new Position(48.843, 15.429);
+            var position = new Position(48.843, 15.429);
             this.karte.MoveToRegion(MapSpan.FromCenterAndRadius(position, Distance.FromKilometers(1)));
 
             try
@@ -37,10 +36,10 @@ namespace my_lorlaTra
                 if (response.Content.Length > 10)
                 {
                     betriebeliste = JsonConvert.DeserializeObject<List<betriebesatztyp>>(response.Content);
-                    List<string> mylist = new List<string>();
-                    mylist.Add("Alle");
-                    mylist.AddRange(betriebeliste.Select(b => b.Name));
-                    this.cboBetriebe.ItemsSource = mylist;
+                    List<string> betriebnamen = new List<string>();
+                    betriebnamen.Add("Alle");
+                    betriebnamen.AddRange(betriebeliste.Select(b => b.Name));
+                    this.cboBetriebe.ItemsSource = betriebnamen;
                     this.cboBetriebe.SelectedIndex = 0;
                 }
                 else
@@ -81,7 +80,7 @@ namespace my_lorlaTra
             // with a position always replaces these minimums and maximums.
             var minlong = 999.0;
             var minbreit = 999.0;
-            var mylen = 0;
+            var zindex = 0;
 
 
             karte.Pins.Clear();
@@ -128,8 +127,8 @@ namespace my_lorlaTra
                         string datum = cetTime.ToString("dd-MM-yyyy HH:mm:ss");
 
                         string bildname = "marker"; // Zugmaschine 
-                        double ymultiplikator1 = 1.4;
-                        double ymultiplikator2 = 1;
+                        double ymultiplikatorbild = 1.4;
+                        double ymultiplikatormarker = 1;
                         if (maschi.Referenzmaschine_Id > 0)
                         {
                             bildname = "marker2"; // Anhängemaschine
@@ -137,11 +136,11 @@ namespace my_lorlaTra
                             // Each further trailer lifts its icon one more marker height above the
                             // shared position, e.g. offset 2 gives an anchor y of 3.4, so icons at
                             // one spot don't overlap.
-                            ymultiplikator1 = 1.4 + maschi.Versatz.Value * 1;
+                            ymultiplikatorbild = 1.4 + maschi.Versatz.Value * 1;
 
                             // The base marker moves up by a smaller step than the machine icon,
                             // e.g. offset 2 gives 3.1 against 3.4.
-                            ymultiplikator2 = 1.4 + maschi.Versatz.Value * 0.85;
+                            ymultiplikatormarker = 1.4 + maschi.Versatz.Value * 0.85;
                         }
 
                         // Pin 1
@@ -151,13 +150,13 @@ namespace my_lorlaTra
                             Address = datum,
                             Position = new Position((double)maschi.PositionB, (double)maschi.PositionL),
                             Icon = BitmapDescriptorFactory.FromBundle(Path.GetFileNameWithoutExtension(bildname)),
-                            Anchor = new Microsoft.Maui.Graphics.Point(0.5, ymultiplikator2),
-                            ZIndex = mylen
+                            Anchor = new Microsoft.Maui.Graphics.Point(0.5, ymultiplikatormarker),
+                            ZIndex = zindex
                         };
                         karte.Pins.Add(pin);
                         // The ZIndex grows with every pin, so the machine icon added after its
                         // marker is drawn above it.
-                        mylen++;
+                        zindex++;
 
 
                         // Pin 2
@@ -167,11 +166,11 @@ namespace my_lorlaTra
                             Address = datum,
                             Position = new Position((double)maschi.PositionB, (double)maschi.PositionL),
                             Icon = BitmapDescriptorFactory.FromBundle(Path.GetFileNameWithoutExtension(maschi.Bildname.ToLower())),
-                            Anchor = new Microsoft.Maui.Graphics.Point(0.5, ymultiplikator1),
-                            ZIndex = mylen
+                            Anchor = new Microsoft.Maui.Graphics.Point(0.5, ymultiplikatorbild),
+                            ZIndex = zindex
                         };
                         karte.Pins.Add(pin2);
-                        mylen++;
+                        zindex++;
 
                         if ((double)maschi.PositionB < minbreit) minbreit = (double)maschi.PositionB;
                         if ((double)maschi.PositionB > maxbreit) maxbreit = (double)maschi.PositionB;

@@ -127,9 +127,8 @@ public partial class StartPage : ContentPage
             var content = response.Content;
             if (!string.IsNullOrEmpty(content) && content.IndexOf("No user found", 0) == -1)
             {
-                var God = new usersatztyp();
-                God = JsonConvert.DeserializeObject<usersatztyp>(response.Content);
-                global_customer_id = God.id;
+                var benutzer = JsonConvert.DeserializeObject<usersatztyp>(response.Content);
+                global_customer_id = benutzer.id;
                 global_customer_name = "";
 
                 DateTime thisDay = DateTime.UtcNow;
@@ -146,7 +145,7 @@ public partial class StartPage : ContentPage
                 var request2 = new RestRequest();
                 request2.Method=Method.Post;
                 request2.AddHeader("Content-Type", "application/json");
-                var obj2 = new
+                var mobilgeraet = new
                 {
                     obenid = global_customer_id,
                     Geraet = Geraet,
@@ -156,9 +155,8 @@ public partial class StartPage : ContentPage
                     Pushtoken = PushToken,
                     letzteAnmeldung = thisDay.ToString("yyyy-MM-ddTHH:mm:ss")
                 };
-                request2.AddJsonBody(obj2);
-                var response2 = await client2.ExecuteAsync(request2);
-                var json = response2.Content;
+                request2.AddJsonBody(mobilgeraet);
+                await client2.ExecuteAsync(request2);
 
                 // Eintragung in die Angemeldet-Tabelle vornehmen
                 if (chkangemeldet.IsToggled)
