@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using RestSharp;
-using System.Buffers.Text;
 
 namespace my_lorlaTra;
 

@@ -1,6 +1,3 @@
-using Newtonsoft.Json;
-using RestSharp;
-
 namespace my_lorlaTra;
 
 public partial class EinstPage : ContentPage

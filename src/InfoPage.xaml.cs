@@ -1,7 +1,5 @@
-using Microsoft.Maui.Converters;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
-using Newtonsoft.Json;
 
 namespace my_lorlaTra;
 

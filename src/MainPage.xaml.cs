@@ -3,10 +3,8 @@ namespace my_lorlaTra
     using static my_lorlaTra.App;
     using Maui.GoogleMaps;
     using Microsoft.Maui.Controls;
-    using Microsoft.Maui.Devices;
     using Newtonsoft.Json;
     using RestSharp;
-    using System.Diagnostics.CodeAnalysis;
 
     public partial class MainPage : ContentPage
     {

@@ -1,7 +1,3 @@
-#if ANDROID
-using Android.Graphics.Drawables;
-using Android.Views;
-#endif
 using Maui.GoogleMaps.Hosting;
 using Microsoft.Maui.Handlers;
 
